@@ -1,3 +1,5 @@
+using System;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using MediaPortal.GUI.Library;
@@ -259,6 +261,14 @@ namespace KeyboardInputPlugin
                 {
                     this.Visible = false;
                     this.SetTopLevel(false);
+                    // For Stop's Invoke; Application.Run creates none for a form that is not top-level
+                    this.CreateHandle();
+                }
+
+                // Shown by Application.Run, it would take the main window's activation
+                protected override void SetVisibleCore(bool value)
+                {
+                    base.SetVisibleCore(false);
                 }
             }
 
@@ -269,6 +279,62 @@ namespace KeyboardInputPlugin
 
         private const int WM_KEYDOWN = 0x0100;
         private const int WM_SYSKEYDOWN = 0x0104;
+
+        private delegate bool KeyPressHandler(int keycode);
+
+        // Low-level keyboard hook; a key that the handler takes is swallowed
+        private class KeyboardHandler
+        {
+            private const int WH_KEYBOARD_LL = 13;
+
+            private delegate IntPtr LowLevelKeyboardProc(int nCode, IntPtr wParam, IntPtr lParam);
+
+            [DllImport("user32.dll")]
+            private static extern IntPtr SetWindowsHookEx(int idHook, LowLevelKeyboardProc lpfn, IntPtr hMod, uint dwThreadId);
+
+            [DllImport("user32.dll")]
+            private static extern bool UnhookWindowsHookEx(IntPtr hhk);
+
+            [DllImport("user32.dll")]
+            private static extern IntPtr CallNextHookEx(IntPtr hhk, int nCode, IntPtr wParam, IntPtr lParam);
+
+            private readonly KeyPressHandler keyPressHandler;
+            // Kept here so that the collector can't free it
+            private readonly LowLevelKeyboardProc hookProc;
+            private IntPtr hookId;
+
+            public KeyboardHandler(KeyPressHandler keyPressHandler)
+            {
+                this.keyPressHandler = keyPressHandler;
+                this.hookProc = new LowLevelKeyboardProc(HookProc);
+            }
+
+            public bool IsEnabled
+            {
+                set
+                {
+                    if (value)
+                    {
+                        hookId = SetWindowsHookEx(WH_KEYBOARD_LL, hookProc, Marshal.GetHINSTANCE(typeof(KeyboardHandler).Module), 0);
+                    }
+                    else if (hookId != IntPtr.Zero)
+                    {
+                        UnhookWindowsHookEx(hookId);
+                        hookId = IntPtr.Zero;
+                    }
+                }
+            }
+
+            private IntPtr HookProc(int nCode, IntPtr wParam, IntPtr lParam)
+            {
+                // lParam points to a KBDLLHOOKSTRUCT, vkCode first
+                if (nCode >= 0 && (wParam == (IntPtr)WM_KEYDOWN || wParam == (IntPtr)WM_SYSKEYDOWN) && keyPressHandler(Marshal.ReadInt32(lParam)))
+                {
+                    return (IntPtr)1;
+                }
+                return CallNextHookEx(hookId, nCode, wParam, lParam);
+            }
+        }
 
         #endregion
     }
