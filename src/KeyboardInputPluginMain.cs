@@ -228,6 +228,7 @@ namespace KeyboardInputPlugin
                 {
                     Log.Debug(LOG_PREFIX + "Disabling keyboard handler");
                     keyboardHandler.IsEnabled = false;
+                    form = null;
                 }
             }
 

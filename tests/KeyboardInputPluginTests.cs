@@ -124,6 +124,9 @@ public class KeyboardInputPluginTests : IDisposable
         Start();
         mainForm.RaiseDeactivate();
         Assert.False(UpMaps(2));
+        // Stopped before the worker has a form
+        mainForm.RaiseActivated();
+        mainForm.RaiseDeactivate();
         mainForm.RaiseActivated();
         Assert.True(Logged("Starting message loop", 2) && UpMaps(2));
     }

@@ -150,7 +150,7 @@ namespace MediaPortal.Configuration
             }
             Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Dock = DockStyle.Bottom };
             ok.Click += Ok_Click;
-            this.Controls.AddRange(new Control[] { grid, ok, new Button { Text = "Cancel", Dock = DockStyle.Bottom, DialogResult = DialogResult.Cancel } });
+            this.Controls.AddRange(new Control[] { grid, ok });
         }
 
         // Rows without a numeric key code, the new row among them, are left out

@@ -29,7 +29,6 @@ static int VirtualKey(KeySym sym)
     {
         case XK_space: return 0x20;
         case XK_BackSpace: return 0x08;
-        case XK_Tab: return 0x09;
         case XK_Return: return 0x0D;
         case XK_Escape: return 0x1B;
     }
