@@ -89,9 +89,8 @@ namespace KeyboardInputPlugin
         public void ShowPlugin()
         {
             // show the setup dialog
-            InputMappingForm setup = new InputMappingForm(mappingName);
             // Modal; this returns only after the dialog closes.
-            setup.ShowDialog();
+            new InputMappingForm(mappingName).ShowDialog();
         }
 
         #endregion
